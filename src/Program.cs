@@ -106,7 +106,7 @@ internal class AtlasForm : Form
 
         // This fires after every navigation, failed ones included.
         core.NavigationCompleted += (s, a) => { web.Visible = true; splash.Visible = false; };
-        core.DocumentTitleChanged += (s, a) => { };
+        core.DocumentTitleChanged += (s, a) => { Text = core.DocumentTitle; };
         core.WebMessageReceived += OnWebMessage;
         core.Navigate("https://atlas.local/index.html");
     }
