@@ -74,10 +74,10 @@ public class AtlasFormTests : IDisposable
     public void UserDataFolderThatCannotBeMadeShowsAnErrorAndCloses()
     {
         // Mono's LocalApplicationData is XDG_DATA_HOME; a file there keeps the folder from being made.
-        string file = Path.GetTempFileName();
+        string file = Path.GetTempFileName(), old = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", file);
         try { Start(); }
-        finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", null); File.Delete(file); }
+        finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", old); File.Delete(file); }
         Assert.StartsWith("Microsoft Edge WebView2 Runtime is required", box);
         Assert.True(form.IsDisposed);
     }
@@ -128,7 +128,7 @@ public class AtlasFormTests : IDisposable
             Thread.Sleep(500);
             Assert.False(File.Exists(log));
             core.ActAsPage("postMessage open|" + picture);
-            for (int i = 0; i < 100 && !File.Exists(log); i++) Thread.Sleep(50);
+            for (int i = 0; i < 100 && !(File.Exists(log) && new FileInfo(log).Length > 0); i++) Thread.Sleep(50);
             Assert.Equal("/select," + picture, File.ReadAllText(log).Trim());
         }
         finally
