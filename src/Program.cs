@@ -156,7 +156,7 @@ internal class AtlasForm : Form
                 string path = Path.GetFullPath(msg.Substring(5));
                 if (path.StartsWith(PicturesDir() + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)
                     && File.Exists(path))
-                    System.Diagnostics.Process.Start("explorer.exe", "/select," + "\"" + path + "\"");
+                    System.Diagnostics.Process.Start("explorer.exe", "/select,\"" + path + "\"");
             }
         }
         catch (Exception ex)
